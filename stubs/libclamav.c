@@ -2,7 +2,6 @@
  * the three entry points Program imports by ordinal (bound in App.config), handing the
  * work on to Debian's libclamav. */
 #include <stdio.h>
-#include <string.h>
 #include <fcntl.h>
 #include <clamav.h>
 #undef safe_open
