@@ -73,8 +73,14 @@ namespace Clamscan
                 if ((fd = safe_open(filename, 0x8000)) == -1) /*O_BINARY|O_RDONLY */
                     return;
 
-                // The scan result is ignored, so detections and engine errors never reach the log.
-                cl_scandesc_callback(fd, IntPtr.Zero, options, dir, UnpackedFileName);
+                // Any result but clean (zero), a detection or an engine error, is logged and
+                // becomes the exit code.
+                int ret = cl_scandesc_callback(fd, IntPtr.Zero, options, dir, UnpackedFileName);
+                if (ret != 0)
+                {
+                    cLogger.WriteToFile("scanfile : engine returned " + ret);
+                    Environment.ExitCode = ret;
+                }
             }
             catch (Exception ex)
             {
