@@ -24,7 +24,7 @@ namespace Clamscan
 
         private static void Main(string[] args)
         {
-            IntPtr iSudo = IntPtr.Zero;
+            IntPtr iOptions = IntPtr.Zero;
             try
             {
                 if (args.Length == 3)
@@ -46,8 +46,8 @@ namespace Clamscan
                     args[1] = args[1] + @"\";
                     // The returned options pointer is only checked for zero and never passed on or
                     // freed; a zero result is logged and the scan is skipped.
-                    iSudo = optparse(IntPtr.Zero, 3, args, 1, 1 << 3, 0, IntPtr.Zero);
-                    if (iSudo == IntPtr.Zero)
+                    iOptions = optparse(IntPtr.Zero, 3, args, 1, 1 << 3, 0, IntPtr.Zero);
+                    if (iOptions == IntPtr.Zero)
                     {
                         cLogger.WriteToFile("!Can't parse command line options" + '\n');
                         return;
