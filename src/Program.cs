@@ -91,13 +91,11 @@ namespace Clamscan
         static void scanmanager(string filename, string dir, string UnpackedFileName)
         {
             uint options = 0;
-            string pfile = string.Empty;
             try
             {
                 // The options value is fixed at 0x20; no other scan option is ever set.
                 options |= 0x20;
-                pfile = string.Copy(filename);
-                scanfile(pfile, options, dir, UnpackedFileName);
+                scanfile(filename, options, dir, UnpackedFileName);
             }
             catch (Exception ex)
             {
